@@ -38,7 +38,7 @@ def read_exact(sock, n):
 
 
 def read_message(sock):
-    kind, data = None, b''
+    data = b''
     while True:
         kind, status, length = struct.unpack('>BBH', read_exact(sock, 8)[:4])
         data += read_exact(sock, length - 8)
