@@ -32,9 +32,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 // A failed query returns null, while a query that matches no rows returns an empty
                 // list. Callers need to tell these two apart.
@@ -61,9 +59,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 list = null;
             }
@@ -87,9 +83,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 list = null;
             }
@@ -114,9 +108,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 list = null;
             }
@@ -140,9 +132,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 list = null;
             }
@@ -186,9 +176,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 // If the second call fails, the rows already added from the first call are dropped
                 // and the method returns null.
@@ -216,9 +204,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 list = null;
             }
@@ -252,9 +238,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
         }
@@ -280,9 +264,7 @@ namespace PosVatUpdater.DbHelper
             }
             catch (Exception ex)
             {
-                string errMessage = ex.Message;
-
-                MessageBox.Show(errMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
         }
