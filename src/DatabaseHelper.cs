@@ -149,8 +149,8 @@ namespace PosVatUpdater.DbHelper
             {
                 using (IDbConnection conn = new SqlConnection(connectionString))
                 {
-                    List<DatabaseModels.PmsDepartment> tempList1 = new List<DatabaseModels.PmsDepartment>();
-                    List<DatabaseModels.PmsDepartment> tempList2 = new List<DatabaseModels.PmsDepartment>();
+                    List<DatabaseModels.PmsDepartment> statusZeroDepartments;
+                    List<DatabaseModels.PmsDepartment> statusOneDepartments;
 
                     // The procedure name is built from the user argument by string concatenation,
                     // so the call goes to GetDepartments under that schema. Only the hotel id and
@@ -160,15 +160,15 @@ namespace PosVatUpdater.DbHelper
                     // The two status values are queried one after the other on the same
                     // connection, and all status 0 rows come before status 1 rows in the result.
                     // Nothing removes duplicates if a department comes back from both calls.
-                    tempList1 = conn.Query<DatabaseModels.PmsDepartment>(sp, new { hotelid = hotelId, status = 0 }, commandType: CommandType.StoredProcedure).ToList();
+                    statusZeroDepartments = conn.Query<DatabaseModels.PmsDepartment>(sp, new { hotelid = hotelId, status = 0 }, commandType: CommandType.StoredProcedure).ToList();
 
-                    foreach (DatabaseModels.PmsDepartment item in tempList1) {
+                    foreach (DatabaseModels.PmsDepartment item in statusZeroDepartments) {
                         list.Add(item);
                     }
 
-                    tempList2 = conn.Query<DatabaseModels.PmsDepartment>(sp, new { hotelid = hotelId, status = 1 }, commandType: CommandType.StoredProcedure).ToList();
+                    statusOneDepartments = conn.Query<DatabaseModels.PmsDepartment>(sp, new { hotelid = hotelId, status = 1 }, commandType: CommandType.StoredProcedure).ToList();
 
-                    foreach (DatabaseModels.PmsDepartment item in tempList2)
+                    foreach (DatabaseModels.PmsDepartment item in statusOneDepartments)
                     {
                         list.Add(item);
                     }
